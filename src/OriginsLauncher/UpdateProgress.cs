@@ -1,0 +1,14 @@
+using System.IO.Compression;
+using System.Net.Http;
+using System.Runtime.Serialization.Json;
+
+namespace OriginsLauncher {
+    sealed class UpdateProgress {
+        public string Status { get; set; }
+        public string Detail { get; set; }
+        /// <summary>
+        /// Starts at -1, meaning unknown, until a real fraction is reported.
+        /// </summary>
+        public double Fraction { get; set; } = -1;
+    }
+}
