@@ -41,8 +41,9 @@ namespace OriginsLauncher
 
         public static string DefaultFolder()
         {
-            // Uses the root of the system drive, e.g. "C:\Origins Conquer".
-            return Path.Combine(Path.GetPathRoot(Environment.SystemDirectory) ?? "C:\\", FolderName);
+            // Uses the root of the system drive, e.g. "C:\Origins Conquer". The separator keeps the
+            // path from being empty where there is no system folder, as under Mono: "/Origins Conquer".
+            return Path.Combine(Path.GetPathRoot(Environment.SystemDirectory + Path.DirectorySeparatorChar) ?? "C:\\", FolderName);
         }
 
         // a folder the launcher will put a game into, so it wants a folder of its own:
@@ -95,10 +96,10 @@ namespace OriginsLauncher
             }
         }
 
-        // the executable this process started from
+        // the launcher's own executable; under Mono the process's main module is the runtime
         public static string LauncherPath
         {
-            get { return Process.GetCurrentProcess().MainModule.FileName; }
+            get { return typeof(Installer).Assembly.Location; }
         }
 
         // Apps & features entry, so the OS offers an uninstall alongside its own
@@ -222,10 +223,10 @@ namespace OriginsLauncher
 
         static bool IsUnder(string path, string dir)
         {
-            // The trailing backslash keeps "D:\Origins Conquer2" from counting as under
+            // The trailing separator keeps "D:\Origins Conquer2" from counting as under
             // "D:\Origins Conquer". The folder itself does not count either.
             return !string.IsNullOrEmpty(path)
-                && Path.GetFullPath(path).StartsWith(dir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+                && Path.GetFullPath(path).StartsWith(dir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         static string SafePath(Process process)
