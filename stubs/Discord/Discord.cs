@@ -16,17 +16,25 @@ static class Discord
     static void Main()
     {
         Console.WriteLine("discord stand-in on discord-ipc-0");
+        var pipe = Listen();
         while (true)
         {
-            using (var pipe = new NamedPipeServerStream("discord-ipc-0", PipeDirection.InOut))
-            {
-                pipe.WaitForConnection();
-                try { Serve(pipe); }
-                catch (EndOfStreamException) { }
-                catch (IOException) { }
-                Console.WriteLine("discord: connection closed");
-            }
+            pipe.WaitForConnection();
+            // The next instance keeps the pipe's name open, so a client that comes while this one
+            // is served waits for it instead of being refused.
+            var next = Listen();
+            try { Serve(pipe); }
+            catch (EndOfStreamException) { }
+            catch (IOException) { }
+            Console.WriteLine("discord: connection closed");
+            pipe.Dispose();
+            pipe = next;
         }
+    }
+
+    static NamedPipeServerStream Listen()
+    {
+        return new NamedPipeServerStream("discord-ipc-0", PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances);
     }
 
     static void Serve(Stream pipe)
