@@ -188,9 +188,9 @@ namespace Origins.Tunnel
             lock (m_sync)
             {
                 channel = m_channel;
-                if (channel == null || m_lost) return;
+                if (channel == null) return;
                 channel.Tick(now);
-                if (!channel.IsDead(now)) return;
+                if (m_lost || !channel.IsDead(now)) return;
                 m_lost = true;
             }
             Log?.Invoke("tunnel: session lost: " + channel.Stats());
