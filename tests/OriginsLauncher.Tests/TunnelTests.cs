@@ -48,6 +48,42 @@ namespace OriginsLauncher.Tests
         }
 
         [Fact]
+        public async Task ALocalConnectionEndsAsItsFarSideDoes()
+        {
+            string[] ports;
+            using (var servers = Stubs.Start("servers.py", out ports, 0, 0))
+            using (var gateway = new Gateway(0, new[] { int.Parse(ports[0]) }))
+            using (var tunnel = new TunnelClient(new IPEndPoint(IPAddress.Loopback, gateway.Port), ports.Select(int.Parse).ToArray(), 0))
+            {
+                try
+                {
+                    Assert.True(await tunnel.StartAsync());
+                    // Half-closed after its request, a connection still gets the whole reply.
+                    using (var client = new TcpClient())
+                    {
+                        await client.ConnectAsync(IPAddress.Loopback, tunnel.LocalPort(int.Parse(ports[0])));
+                        var request = new byte[100000];
+                        new Random(3).NextBytes(request);
+                        await client.GetStream().WriteAsync(request, 0, request.Length);
+                        client.Client.Shutdown(SocketShutdown.Send);
+                        var reply = new System.IO.MemoryStream();
+                        await client.GetStream().CopyToAsync(reply);
+                        Assert.Equal(request, reply.ToArray());
+                    }
+                    // The gateway does not carry the game port, so it resets the stream, and the
+                    // connection sees a reset, not an end of stream.
+                    using (var client = new TcpClient())
+                    {
+                        // Connect blocks only until the connection is made, so the reset reaches the read.
+                        client.Connect(IPAddress.Loopback, tunnel.LocalPort(int.Parse(ports[1])));
+                        await Assert.ThrowsAsync<System.IO.IOException>(() => client.GetStream().ReadAsync(new byte[1], 0, 1));
+                    }
+                }
+                finally { servers.Kill(); }
+            }
+        }
+
+        [Fact]
         public async Task StartFailsWhenTheGatewayDoesNotAnswer()
         {
             using (var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))

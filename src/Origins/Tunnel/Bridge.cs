@@ -34,6 +34,7 @@ namespace Origins.Tunnel
         private int m_queued;
         private bool m_writing;
         private bool m_finishing;
+        private bool m_readDone;
         private bool m_ended;
         private Socket m_socket;
         private NetworkStream m_stream;
@@ -66,7 +67,7 @@ namespace Origins.Tunnel
                 // The stream does not own the socket, so closing it stays with CloseQuietly.
                 m_stream = new NetworkStream(socket, false);
                 // Data or a finish delivered before Attach waited in the queue. With an empty
-                // queue and a finish, the writer ends the socket at once.
+                // queue and a finish, the writer shuts the sending side at once.
                 if (m_writes.Count > 0 || m_finishing) StartWriting();
             }
             ReadLoopAsync();
@@ -90,7 +91,7 @@ namespace Origins.Tunnel
             StartWriting();
         }
 
-        // The far side finished talking. Drain the writes, then close the socket.
+        // The far side finished talking. Drain the writes, then shut the socket's sending side.
         public void PeerClosed(bool reset)
         {
             if (m_ended) return;
@@ -100,8 +101,8 @@ namespace Origins.Tunnel
                 End(true);
                 return;
             }
-            // Later deliveries are dropped, and the write loop calls End(false) once the queue
-            // drains.
+            // Later deliveries are dropped. Once the queue drains, the write loop shuts the sending
+            // side, or calls End(false) when the application has closed its side too.
             m_finishing = true;
             StartWriting();
         }
@@ -128,15 +129,17 @@ namespace Origins.Tunnel
                 do
                 {
                     var count = await m_stream.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false);
-                    // A zero read means the application closed its side, so a finish is sent and
-                    // the socket closes gracefully.
+                    // A zero read means the application closed its side, so a finish is sent. The
+                    // socket stays open for the far side's reply and closes gracefully once the far
+                    // side has finished and its data is written.
                     if (count == 0)
                     {
                         lock (m_sync)
                         {
                             if (m_ended) return;
                             m_channel.Finish(Id, Clock.NowMs);
-                            End(false);
+                            m_readDone = true;
+                            if (m_finishing && !m_writing) End(false);
                         }
                         return;
                     }
@@ -179,7 +182,12 @@ namespace Origins.Tunnel
                         if (m_writes.Count == 0)
                         {
                             m_writing = false;
-                            if (m_finishing) End(false);
+                            if (m_finishing && m_readDone) End(false);
+                            else if (m_finishing)
+                            {
+                                try { m_socket.Shutdown(SocketShutdown.Send); }
+                                catch (Exception) { }
+                            }
                             return;
                         }
                         data = Take();
@@ -244,8 +252,12 @@ namespace Origins.Tunnel
         static void CloseQuietly(Socket socket, bool abortive)
         {
             // A graceful end shuts down sending first, so the application sees end of stream. An
-            // abortive end closes directly.
-            try { if (!abortive) socket.Shutdown(SocketShutdown.Send); }
+            // abortive end closes with zero linger, so the application sees a reset.
+            try
+            {
+                if (!abortive) socket.Shutdown(SocketShutdown.Send);
+                else socket.LingerState = new LingerOption(true, 0);
+            }
             catch (Exception) { }
             try { socket.Close(); }
             catch (Exception) { }
