@@ -57,6 +57,21 @@ namespace OriginsLauncher.Tests
         }
 
         [Fact]
+        public void AnEchoMarksLostOnlyFramesThatTheBitmaskReports()
+        {
+            var link = new Link();
+            for (int i = 0; i < 40; i++) link.A.Send(1, new byte[1000], 0, 1000, link.Now);
+            link.A.Tick(link.Now + 20); // the early copies
+            link.A.Send(1, new byte[1000], 0, 1000, link.Now + 40);
+            // Both copies of frame 1 are lost, so B holds 2 to 41: more than its bitmask reports.
+            foreach (var datagram in link.ToB.Where(d => Wire.U32(d, Wire.DatagramHeader) != 1))
+                link.B.OnDatagram(datagram, datagram.Length, link.Now + 45);
+            var ack = link.ToA.Last();
+            link.A.OnDatagram(ack, ack.Length, link.Now + 50);
+            Assert.Equal(1, link.A.Resends);
+        }
+
+        [Fact]
         public void RejectsADatagramWhoseFrameRunsPastItsEnd()
         {
             var link = new Link();

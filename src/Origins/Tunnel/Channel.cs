@@ -373,13 +373,14 @@ namespace Origins.Tunnel
         }
 
         // An acknowledgement also names the transmit stamp of the datagram that
-        // forced it. Anything sent meaningfully earlier has been passed.
-        void LostByEcho(uint tsecr)
+        // forced it. Anything it reports missing and sent meaningfully earlier has been
+        // passed; frames beyond its bitmask may have arrived and are left alone.
+        void LostByEcho(uint tsecr, uint ack)
         {
             var window = ReorderMs();
             foreach (var f in m_flight.Values)
             {
-                if (f.Sends == 0 || f.Lost) continue;
+                if (f.Sends == 0 || f.Lost || f.Seq - ack > Wire.SackBits) continue;
                 // The int cast keeps the comparison right across the 32-bit stamp wrap.
                 if ((int)(tsecr - Stamp(f.LastSent)) > window) f.Lost = true;
             }
@@ -462,14 +463,15 @@ namespace Origins.Tunnel
                 m_lastRecv = now;
                 DatagramsReceived++;
                 BytesReceived += length;
-                if (sendStamp != 0) { m_peerTs = sendStamp; m_peerTsAt = now; }
+                // An older stamp arriving late does not replace the newest one.
+                if (sendStamp != 0 && (m_peerTs == 0 || (int)(sendStamp - m_peerTs) >= 0)) { m_peerTs = sendStamp; m_peerTsAt = now; }
                 // Example: echo 1000, now 1150 and a hold of 30 give 120ms. The unchecked
                 // difference survives the stamp wrap.
                 if (echoStamp != 0) Sample((int)(unchecked(Stamp(now) - echoStamp)) - hold);
                 // Acknowledgements go first, so the frames they remove are not then marked lost or
                 // resent.
                 OnAck(ack, sack);
-                if (echoStamp != 0) LostByEcho(echoStamp);
+                if (echoStamp != 0) LostByEcho(echoStamp, ack);
                 if (heard) Revive(now);
 
                 at = Wire.DatagramHeader;
