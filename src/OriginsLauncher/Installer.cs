@@ -211,7 +211,9 @@ namespace OriginsLauncher
                 "rd \"" + root + "\" >nul 2>&1",
                 "del \"%~f0\""
             };
-            File.WriteAllText(cmd, string.Join("\r\n", lines) + "\r\n", System.Text.Encoding.Default);
+            // cmd reads a batch file in the OEM code page, not the ANSI one.
+            File.WriteAllText(cmd, string.Join("\r\n", lines) + "\r\n",
+                System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
             Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + cmd + "\"")
             {
                 CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden
