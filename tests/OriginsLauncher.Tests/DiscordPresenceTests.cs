@@ -48,6 +48,8 @@ namespace OriginsLauncher.Tests
                 Assert.Contains("\"cmd\":\"SET_ACTIVITY\"", set);
                 Assert.Contains("\"pid\":4242,\"activity\":{\"name\":\"Origins Conquer\"", set);
                 Reply(pipe, "{\"cmd\":\"SET_ACTIVITY\",\"evt\":null}");
+                // A presence stopped before it reads this reply closes without clearing.
+                await Task.Delay(300);
 
                 presence.Dispose();
                 Assert.Contains("\"pid\":4242,\"activity\":null", Read(pipe, out opcode));
