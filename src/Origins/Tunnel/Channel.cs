@@ -5,7 +5,7 @@ namespace Origins.Tunnel
 {
     // A reliable stream carried over UDP datagrams.
     //
-    // Roles. The sending path keeps up to 1024 frames and the full 512KB window in
+    // The sending path keeps up to 1024 frames and the full 512KB window in
     // flight, recovers loss from the bounded acknowledgement block before any timer
     // fires, and recovers the rest by timer (400ms at first, backing off up to
     // eightfold). A timer retransmission backs the timer off; progress in the
@@ -392,7 +392,7 @@ namespace Origins.Tunnel
         {
             m_backoff = 1;
             // Without an RTT sample, one round trip is taken as 400ms.
-            var cutoff = now - (m_srtt < 0 ? (long)InitialRtoMs : (long)m_srtt);
+            var cutoff = now - (m_srtt < 0 ? InitialRtoMs : (long)m_srtt);
             foreach (var f in m_flight.Values)
                 if (f.Sends > 0 && f.LastSent <= cutoff) f.Lost = true;
         }
@@ -422,7 +422,7 @@ namespace Origins.Tunnel
             }
             // Example: a first sample of 100 gives srtt 100 and rttvar 50, so RTO = 100 + 200 =
             // 300, kept within 80 to 1000.
-            m_rto = (int)Math.Max(MinRtoMs, Math.Min(1000, m_srtt + Math.Max(4 * m_rttvar, 10)));
+            m_rto = (int)Math.Max(MinRtoMs, Math.Min(MaxRtoMs, m_srtt + Math.Max(4 * m_rttvar, 10)));
         }
 
         static uint Stamp(long now)
