@@ -22,11 +22,11 @@ namespace Origins.Tunnel
         public const int WriteLimit = 4 * 1024 * 1024;
 
         public readonly ushort Id;
-        public System.Action<Bridge> Ended;
+        public Action<Bridge> Ended;
         public long BytesFromSocket; // socket -> tunnel
         public long BytesToSocket; // tunnel -> socket
 
-        public static System.Action<string> Trace;
+        public static Action<string> Trace;
 
         private readonly Channel m_channel;
         private readonly object m_sync;
