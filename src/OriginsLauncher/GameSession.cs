@@ -21,7 +21,7 @@ namespace OriginsLauncher
         /// Wraps a synchronous start and runs without a watcher.
         /// </summary>
         public GameSession(Config config, Func<Process> startGame) : this(config, 
-            delegate { return System.Threading.Tasks.Task.FromResult(startGame()); }, null) { }
+            delegate { return Task.FromResult(startGame()); }, null) { }
 
         public GameSession(Config config, Func<Task<Process>> startGame, Func<Process, CancellationToken, Task> watch)
         {
@@ -37,7 +37,7 @@ namespace OriginsLauncher
         public bool ShowInDiscord { get; set; }
 
         /// <summary>Runs the official client and keeps it running through graphics mode switches.</summary>
-        public async System.Threading.Tasks.Task RunAsync()
+        public async Task RunAsync()
         {
             for (int run = 0;; run++)
             {
