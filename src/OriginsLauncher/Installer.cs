@@ -1,7 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Windows.Forms;
 using Microsoft.Win32;
 
 namespace OriginsLauncher
@@ -135,17 +138,17 @@ namespace OriginsLauncher
         {
             string dir = config.InstallDir;
 
-            if (System.Windows.Forms.MessageBox.Show(string.Format(L.S.UninstallConfirm, dir.TrimEnd('\\')), L.S.UninstallTitle,
-                    System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question,
-                    System.Windows.Forms.MessageBoxDefaultButton.Button2) != System.Windows.Forms.DialogResult.Yes) return;
+            if (MessageBox.Show(string.Format(L.S.UninstallConfirm, dir.TrimEnd('\\')), L.S.UninstallTitle,
+                    MessageBoxButtons.YesNo, MessageBoxIcon.Question,
+                    MessageBoxDefaultButton.Button2) != DialogResult.Yes) return;
 
             // Game files from this folder would be locked while it runs. A Conquer process started
             // from another folder does not block the uninstall.
             foreach (Process p in Process.GetProcessesByName("Conquer"))
                 if (IsUnder(SafePath(p), dir))
                 {
-                    System.Windows.Forms.MessageBox.Show(L.S.UninstallGameOpen, L.S.UninstallTitle,
-                        System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Exclamation);
+                    MessageBox.Show(L.S.UninstallGameOpen, L.S.UninstallTitle,
+                        MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     return;
                 }
 
@@ -171,7 +174,7 @@ namespace OriginsLauncher
                 });
             }
 
-            TryDelete(() => { string a = Path.Combine(dir, "ini", "origins.login"); if (File.Exists(a)) File.Delete(a); });
+            TryDelete(() => { string login = Path.Combine(dir, "ini", "origins.login"); if (File.Exists(login)) File.Delete(login); });
             TryDelete(() => { foreach (string f in Directory.GetFiles(Path.Combine(dir, "ini"), "origins.login.*.tmp")) File.Delete(f); });
             foreach (string sub in new[] { ".originsupdate", "LOG", "debug", @"Magpie\config", @"Magpie\cache", @"Magpie\logs" })
                 TryDelete(() => { if (Directory.Exists(Path.Combine(dir, sub))) Directory.Delete(Path.Combine(dir, sub), true); });
@@ -213,14 +216,14 @@ namespace OriginsLauncher
             };
             // cmd reads a batch file in the OEM code page, not the ANSI one.
             File.WriteAllText(cmd, string.Join("\r\n", lines) + "\r\n",
-                System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
+                Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage));
             Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + cmd + "\"")
             {
                 CreateNoWindow = true, UseShellExecute = false, WindowStyle = ProcessWindowStyle.Hidden
             });
 
-            System.Windows.Forms.MessageBox.Show(L.S.UninstallDone, L.S.UninstallTitle,
-                System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+            MessageBox.Show(L.S.UninstallDone, L.S.UninstallTitle,
+                MessageBoxButtons.OK, MessageBoxIcon.Information);
         }
 
         static bool IsUnder(string path, string dir)
@@ -248,7 +251,7 @@ namespace OriginsLauncher
         {
             if (!File.Exists(link)) return;
             dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell"));
-            string target = (string)((dynamic)shell.CreateShortcut(link)).TargetPath;
+            string target = shell.CreateShortcut(link).TargetPath;
             // A shortcut with the same name that points at some other executable is left in place.
             if (string.Equals(target, LauncherPath, StringComparison.OrdinalIgnoreCase)) File.Delete(link);
         }
