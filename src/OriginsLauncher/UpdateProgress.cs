@@ -1,7 +1,3 @@
-using System.IO.Compression;
-using System.Net.Http;
-using System.Runtime.Serialization.Json;
-
 namespace OriginsLauncher {
     sealed class UpdateProgress {
         public string Status { get; set; }
